@@ -1,0 +1,5 @@
+using PublisherBackend.Storage.Models.Shop;
+
+namespace PublisherBackend.ShopManagement.ShopOrders.Create;
+
+public sealed record InternalValidationRequest(string CustomerId, ShopProduct Product, Guid PublisherId, bool RequestedFromAdmin);

@@ -1,0 +1,11 @@
+namespace PublisherBackend.ShopManagement.ShopOrders.Management.GetList;
+
+public enum SortType
+{
+    Unknown = 0,
+    CustomerId = 1,
+    ExecutedAt = 2,
+    CheckedAt = 3,
+    CreatedAt = 4,
+    UpdatedAt = 5
+}

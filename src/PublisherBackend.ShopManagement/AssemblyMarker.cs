@@ -1,0 +1,3 @@
+namespace PublisherBackend.ShopManagement;
+
+public sealed record AssemblyMarker;

@@ -1,0 +1,38 @@
+using Core.Storage.EntityFrameworkCore;
+using FluentValidation;
+using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json.Linq;
+using PublisherBackend.Storage;
+using PublisherBackend.Storage.Models.Shop;
+using PublisherBackend.Storage.Models.Shop.FormFields;
+
+namespace PublisherBackend.ShopManagement.ShopOrders.Create;
+
+public class Validator : AbstractValidator<Command>
+{
+    private ShopProduct? _shopProduct;
+
+    public Validator(PublisherBackendDbContext dbContext)
+    {
+        RuleFor(x => x.CustomerId)
+            .NotEmpty()
+            .WithMessage("missing"!)
+            .MaximumLength(100)
+            .WithMessage("tooLong"!);
+        RuleFor(x => x.ProductId)
+            .MustAsync(async (command, x, _) => await GetProduct(x, command.PublisherId, dbContext))
+            .WithMessage("invalid"!);
+        RuleFor(x => x.FieldForm)
+            .Must(x => _shopProduct?.FieldFormFillingType != FieldFormFillingType.Required || x != null)
+            .WithMessage("invalid");
+    }
+
+    private async Task<bool> GetProduct(Guid productId, Guid publisherId, PublisherBackendDbContext dbContext)
+    {
+        var shopProduct = await dbContext.ShopProducts.NotDeleted().AsNoTracking()
+            .FirstOrDefaultAsync(x => x.Id == productId && x.PublisherId == publisherId);
+        _shopProduct = shopProduct;
+
+        return _shopProduct != null;
+    }
+}

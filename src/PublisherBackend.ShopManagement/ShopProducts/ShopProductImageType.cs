@@ -1,0 +1,8 @@
+namespace PublisherBackend.ShopManagement;
+
+public enum ShopProductImageType
+{
+    Unknown = 0,
+    Square = 1,
+    Wide = 2
+}

@@ -1,0 +1,82 @@
+using FluentValidation;
+using FluentValidation.Results;
+using MediatR;
+using Newtonsoft.Json.Linq;
+using PublisherBackend.ShopManagement.ShopProduct.ProductTypePropertiesModels;
+using PublisherBackend.Storage;
+using PublisherBackend.Storage.Models.Shop;
+using PublisherBackend.ShopManagement.ShopProduct.Management.Create.Validators;
+using Core.Storage.EntityFrameworkCore;
+
+using Microsoft.EntityFrameworkCore;
+
+namespace PublisherBackend.ShopManagement.ShopProduct.Management.Update;
+
+public class Validator : AbstractValidator<Command>
+{
+    public Validator(
+        PublisherBackendDbContext dbContext,
+        IMediator mediator)
+    {
+        RuleFor(x => x.Name)
+            .NotEmpty()
+            .MaximumLength(100)
+                .WithMessage("tooLong");
+
+        RuleFor(x => x.Price)
+            .GreaterThan(0)
+                .WithMessage("invalid");
+
+        RuleFor(x => x.Currency)
+            .NotEmpty()
+                .WithMessage("missing");
+        
+        When(x => x.StartedAt.HasValue && x.FinishedAt.HasValue, () => 
+            RuleFor(x => x)
+                .Must(x => x.StartedAt < x.FinishedAt)
+                    .WithMessage("dateRangeInvalid")
+        );
+
+        RuleFor(x => x.ExternalId)
+            .MaximumLength(100)
+                .WithMessage("tooLong")
+            .When(x => !string.IsNullOrEmpty(x.ExternalId));
+        
+        RuleFor(x => x.ProductType)
+            .IsInEnum()
+                .WithMessage("invalid");
+
+        RuleFor(x => x)
+            .MustAsync(async (x, c) =>
+            {
+                var productType = (await dbContext.ShopProducts
+                    .NotDeleted()
+                    .FirstOrDefaultAsync(i => i.Id == x.Id && i.PublisherId == x.PublisherId))?.ProductType;
+
+                
+                switch (productType)
+                {
+                    case ProductType.Permission:
+                        await new PermissionProductValidator(dbContext)
+                            .ValidateAndThrowAsync(((JToken)x.Properties!).ToObject<PermissionTypeProperties>());
+                        break;
+                    case ProductType.Exchange:
+                        await new ExchangeProductValidator()
+                            .ValidateAndThrowAsync(((JToken)x.Properties!).ToObject<ExchangeProductProperties>());
+                        break;
+                    case ProductType.PromoCode:
+                        await new PromoCodeProductValidator(mediator, x.PublisherId)
+                            .ValidateAndThrowAsync(((JToken)x.Properties!).ToObject<PromoCodeTypeProperties>());
+                        break;
+                    case ProductType.CryptoWallet:
+                    case ProductType.DigitalKey:
+                    case ProductType.ClosedDigitalProduct:
+                        return x.Properties == null || ((JToken)x.Properties).ToObject<ProductTypeProperties>() != null;
+                    case null:
+                        break;
+                };
+
+                return true;
+            }).WithMessage("invalid");
+    }
+}

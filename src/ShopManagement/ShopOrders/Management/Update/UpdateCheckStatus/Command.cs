@@ -1,0 +1,9 @@
+using MediatR;
+using PublisherBackend.Storage.Models.Shop;
+
+namespace PublisherBackend.ShopManagement.ShopOrders.Management.Update.UpdateCheckStatus;
+
+public sealed record Command(
+    Guid ShopOrderId,
+    Guid PublisherId,
+    ShopOrderCheckStatus CheckStatus) : IRequest<ShopOrder>;
