@@ -26,7 +26,6 @@ public class ShopOrderExcelExporter : BaseExcelExporter<Query, ShopOrderRow>, IS
         _dbContext = dbContext;
         _configHub = configHub;
         _mediator = mediator;
-        ExcelPackage.LicenseContext = LicenseContext.Commercial;
     }
 
     protected override async Task<IReadOnlyCollection<ShopOrderRow>> GetRows(

@@ -8,13 +8,13 @@ public static class ShopOrderPageItemStatusRetriever
     {
         var result = order.ShopProduct.FieldFormFillingType switch
         {
-            FieldFormFillingType.NotRequired => ShopOrderStatusType.FieldFormCompleted,
-            FieldFormFillingType.RequiredManually => ShopOrderStatusType.FieldFormCompleted,
-            FieldFormFillingType.Optional => string.IsNullOrEmpty(order.FieldForm)
-                ? ShopOrderStatusType.FieldFormNotCompleted
+            FieldFormFillingType.Unknown => ShopOrderStatusType.FieldFormCompleted,
+            FieldFormFillingType.BeforePayment => ShopOrderStatusType.FieldFormCompleted,
+            FieldFormFillingType.AfterPayment => string.IsNullOrEmpty(order.FieldForm)
+                ? ShopOrderStatusType.New
                 : ShopOrderStatusType.FieldFormCompleted,
-            FieldFormFillingType.RequiredAutomatically => string.IsNullOrEmpty(order.FieldForm)
-                ? ShopOrderStatusType.FieldFormNotCompleted
+            FieldFormFillingType.Everywhere => string.IsNullOrEmpty(order.FieldForm)
+                ? ShopOrderStatusType.New
                 : ShopOrderStatusType.FieldFormCompleted,
             _ => ShopOrderStatusType.New
         };

@@ -68,8 +68,8 @@ public class InternalValidator : AbstractValidator<InternalValidationRequest>
                         .Where(x => x.ShopProductId == request.Product.Id &&
                                     x.CustomerId == request.CustomerId &&
                                     x.DeletedAt == null &&
-                                    x.CheckStatus != ShopOrderCheckStatus.Completed &&
-                                    x.CommitmentStatus != ShopOrderCommitmentStatus.Completed)
+                                    x.CheckStatus != ShopOrderCheckStatus.Disapproved &&
+                                    x.CommitmentStatus != ShopOrderCommitmentStatus.Uncommitted)
                         .CountAsync(ct);
 
                 return customersCountOfOrders < request.Product.OrdersPerCustomerLimit;

@@ -4,13 +4,12 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 using PublisherBackend.Storage;
 using PublisherBackend.Storage.Models.Shop;
-using PublisherBackend.Storage.Models.Shop.FormFields;
 
 namespace PublisherBackend.ShopManagement.ShopOrders.Create;
 
 public class Validator : AbstractValidator<Command>
 {
-    private ShopProduct? _shopProduct;
+    private PublisherBackend.Storage.Models.Shop.ShopProduct? _shopProduct;
 
     public Validator(PublisherBackendDbContext dbContext)
     {
@@ -23,7 +22,7 @@ public class Validator : AbstractValidator<Command>
             .MustAsync(async (command, x, _) => await GetProduct(x, command.PublisherId, dbContext))
             .WithMessage("invalid"!);
         RuleFor(x => x.FieldForm)
-            .Must(x => _shopProduct?.FieldFormFillingType != FieldFormFillingType.Required || x != null)
+            .Must(x => _shopProduct?.FieldFormFillingType != FieldFormFillingType.BeforePayment || x != null)
             .WithMessage("invalid");
     }
 

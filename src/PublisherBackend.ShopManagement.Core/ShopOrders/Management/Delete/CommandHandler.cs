@@ -1,6 +1,6 @@
 using MediatR;
 using Microsoft.EntityFrameworkCore;
-using PublisherBackend.CustomerManagement.Contracts.Balance;
+using GenerateBalanceUpdatedEvent = PublisherBackend.CustomerManagement.Contracts.Balance.GenerateBalanceUpdatedEvent;
 using PublisherBackend.ShopManagement.Locking;
 using PublisherBackend.BalanceCalculation;
 using PublisherBackend.Storage;

@@ -31,7 +31,6 @@ public sealed class QueryHandler : IRequestHandler<Query, ImmutableList<ShopOrde
         var query = _dbContext.ShopOrders
             .Include(x => x.ShopProduct)
             .NotDeleted()
-            .AsNoTracking()
             .Where(x => x.PublisherId == request.PublisherId);
 
         query = FilterEntities(request, query);

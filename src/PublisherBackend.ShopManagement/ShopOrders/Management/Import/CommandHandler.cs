@@ -61,7 +61,6 @@ public class CommandHandler : IRequestHandler<Command, ExcelImportResult>
     private async Task<(ExcelImportResult, List<(Create.Command Command, uint RowNumber)>)> ParseExcel(Command request, CancellationToken cancellationToken)
     {
         using var package = new ExcelPackage(request.Stream);
-        ExcelPackage.LicenseContext = LicenseContext.Commercial;
 
         var ws = package.Workbook.Worksheets.FirstOrDefault();
         var result = new ExcelImportResult();

@@ -43,7 +43,7 @@ public class Validator : AbstractValidator<Command>
         {
             switch (x.ProductType)
             {
-                case ProductType.FixedPermission:
+                case ProductType.Permission:
                     await new PermissionProductValidator(dbContext)
                         .ValidateAndThrowAsync(x.Properties.ToObject<PermissionTypeProperties>());
                     break;
@@ -54,9 +54,9 @@ public class Validator : AbstractValidator<Command>
                     await new PromoCodeProductValidator(mediator, x.PublisherId)
                         .ValidateAndThrowAsync(x.Properties.ToObject<PromoCodeTypeProperties>());
                     break;
-                case ProductType.FlashSale:
-                case ProductType.LimitedTime:
-                case ProductType.RateToCart:
+                case ProductType.Ordinary:
+                case ProductType.Gift:
+                case ProductType.PerfectFit:
                     return  x.Properties == null || x.Properties.ToObject<ProductTypeProperties>() != null;
             }
             return true;
@@ -66,6 +66,6 @@ public class Validator : AbstractValidator<Command>
             .When(x => x.ProductType == ProductType.PromoCode, ApplyConditionTo.AllValidators);
 
         RuleFor(x => x.OrdersPerCustomerLimit).Must(x => x == 1).WithMessage(ErrorCode.invalid)
-            .When(x => x.OrdersPerCustomerLimit != null && x.ProductType == ProductType.FixedPermission, ApplyConditionTo.AllValidators);
+            .When(x => x.OrdersPerCustomerLimit != null && x.ProductType == ProductType.Permission, ApplyConditionTo.AllValidators);
     }
 }

@@ -68,9 +68,9 @@ public class Validator : AbstractValidator<Command>
                         await new PromoCodeProductValidator(mediator, x.PublisherId)
                             .ValidateAndThrowAsync(((JToken)x.Properties!).ToObject<PromoCodeTypeProperties>());
                         break;
-                    case ProductType.CryptoWallet:
-                    case ProductType.DigitalKey:
-                    case ProductType.ClosedDigitalProduct:
+                    case ProductType.Ordinary:
+                    case ProductType.Gift:
+                    case ProductType.PerfectFit:
                         return x.Properties == null || ((JToken)x.Properties).ToObject<ProductTypeProperties>() != null;
                     case null:
                         break;

@@ -7,7 +7,6 @@ using PublisherBackend.ShopManagement.ShopOrders.Extensions;
 using PublisherBackend.ShopManagement.ShopOrders.Helpers;
 using PublisherBackend.Storage;
 using Core.Serialization;
-using PublisherBackend.ShopManagement.ShopProducts.Models;
 
 namespace PublisherBackend.ShopManagement.ShopOrders.GetPage;
 

@@ -32,24 +32,24 @@ public sealed record Command(
     bool OrderAvailableOnlyByAdmin,
     FieldFormFillingType FieldFormFillingType,
     JObject? Properties
-) : IRequest<PublisherBackend.Storage.Models.Shop.ShopProduct>;
+) : IRequest<PublisherBackend.ShopManagement.ShopProduct.ShopProduct>;
 
 public class CommandHandler(
     IMediator mediator,
     PublisherBackendDbContext dbContext,
     IJsonObjectConverter<Dictionary<string, ShopProductImage>> imagesDictionaryConverter,
     IJsonObjectConverter<Dictionary<string, Dictionary<string, ShopProductImage>>> imagesForLocalizationDictionaryConverter)
-    : IRequestHandler<Command, PublisherBackend.Storage.Models.Shop.ShopProduct>
+    : IRequestHandler<Command, PublisherBackend.ShopManagement.ShopProduct.ShopProduct>
 {
     private readonly IMediator _mediator = mediator;
     private readonly PublisherBackendDbContext _dbContext = dbContext;
     private readonly IJsonObjectConverter<Dictionary<string, ShopProductImage>> _imagesDictionaryConverter = imagesDictionaryConverter;
     private readonly IJsonObjectConverter<Dictionary<string, Dictionary<string, ShopProductImage>>> _imagesForLocalizationDictionaryConverter = imagesForLocalizationDictionaryConverter;
 
-    public async Task<PublisherBackend.Storage.Models.Shop.ShopProduct> Handle(Command request,
+    public async Task<PublisherBackend.ShopManagement.ShopProduct.ShopProduct> Handle(Command request,
         CancellationToken cancellationToken)
     {
-        await new PublisherBackend.ShopManagement.ShopProduct.Management.Create.Validators.Validator(_dbContext, _mediator).ValidateAndThrowAsync(request, cancellationToken);
+        await new Validator(_dbContext, _mediator).ValidateAndThrowAsync(request, cancellationToken);
         var now = DateTime.UtcNow;
 
         // Check whether a product with this code was deleted for the same publisher; if so, restore it
@@ -79,7 +79,7 @@ public class CommandHandler(
         dbProduct.IsActive = request.IsActive;
         dbProduct.IsDeliverable = request.IsDeliverable;
         // StockLimit is not applicable for ExchangeProduct
-        dbProduct.StockLimit = request.ProductType == ProductType.ExchangeProduct ? null : request.StockLimit;
+        dbProduct.StockLimit = request.ProductType == ProductType.Exchange ? null : request.StockLimit;
         dbProduct.OrdersPerCustomerLimit = request.ProductType == ProductType.PromoCode
             ? request.OrdersPerCustomerLimit ?? 1
             : request.OrdersPerCustomerLimit;

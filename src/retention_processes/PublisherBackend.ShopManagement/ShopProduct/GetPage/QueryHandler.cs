@@ -15,7 +15,7 @@ public class QueryHandler(
     IMediator mediator,
     IJsonObjectConverter<Dictionary<string, ShopProductImage>> imagesDictionaryConverter,
     IJsonObjectConverter<Dictionary<string, Dictionary<string, ShopProductImage>>> imagesForLocalizationDictionaryConverter,
-    ICustomerBalanceCalculator customerBalanceCalculator)
+    ICustomerBalanceCalculator customerBalanceCalculator) : IRequestHandler<Query, PageableReadOnlyCollection<ShopProductPageItem>>
 {
     public async Task<PageableReadOnlyCollection<ShopProductPageItem>> Handle(Query request,
         CancellationToken cancellationToken)
@@ -35,7 +35,7 @@ public class QueryHandler(
         if (isAuthorizedCustomer)
         {
             q = q.Include(x => x.ShopOrders.Where(o =>
-                o.CustomerId == request.CustomerId && o.DeletedAt == null && o.CheckStatus != ShopOrderCheckStatus.Canceled && o.CommitmentStatus != ShopOrderCommitmentStatus.Cancelled));
+                o.CustomerId == request.CustomerId && o.DeletedAt == null && o.CheckStatus != ShopOrderCheckStatus.Disapproved && o.CommitmentStatus != ShopOrderCommitmentStatus.Uncommitted));
         }
 
         q = q.OrderBy(x => x.SortOrder);
@@ -73,8 +73,8 @@ public class QueryHandler(
         {
             if (db.OrdersPerCustomerLimit is not null && db.OrdersPerCustomerLimit <=
                 db.ShopOrders.Count(x =>
-                    x.DeletedAt == null && x.CheckStatus != ShopOrderCheckStatus.Canceled &&
-                    x.CommitmentStatus != ShopOrderCommitmentStatus.Cancelled))
+                    x.DeletedAt == null && x.CheckStatus != ShopOrderCheckStatus.Disapproved &&
+                    x.CommitmentStatus != ShopOrderCommitmentStatus.Uncommitted))
             {
                 return ProductAvailabilityStatus.CustomerPurchaseLimit;
             }

@@ -60,7 +60,7 @@ public class CommandHandler : IRequestHandler<Command, ShopOrderInfo>
         using var subQueryLock = await _customerBalanceCalculator.TryLockCustomerBalance(request.CustomerId, request.PublisherId);
         _logger.LogInformation($"Lock balance {sw.Elapsed}");
         sw.Restart();
-        var globalRules = (await _mediator.Send(new Query(request.PublisherId, request.CustomerId))).ValidateAndThrow();
+        (await _mediator.Send(new Query(request.PublisherId, request.CustomerId))).ValidateAndThrow();
         _logger.LogInformation($"Check global rules {sw.Elapsed}");
         sw.Restart();
         using var productLock = await _shopLocker.TryLockProductById(request.ProductId);

@@ -2,4 +2,4 @@ using PublisherBackend.Storage.Models.Shop;
 
 namespace PublisherBackend.ShopManagement.ShopOrders.Create;
 
-public sealed record InternalValidationRequest(string CustomerId, ShopProduct Product, Guid PublisherId, bool RequestedFromAdmin);
+public sealed record InternalValidationRequest(string CustomerId, PublisherBackend.Storage.Models.Shop.ShopProduct Product, Guid PublisherId, bool RequestedFromAdmin);

@@ -10,7 +10,7 @@ using MediatR;
 
 namespace PublisherBackend.ShopManagement.ShopOrders.Management.GetPage;
 
-public class QueryHandler(PublisherBackendDbContext dbContext, IMediator mediator)
+public class QueryHandler(PublisherBackendDbContext dbContext, IMediator mediator) : IRequestHandler<Query, PageableReadOnlyCollection<ShopOrder>>
 {
     public async Task<PageableReadOnlyCollection<ShopOrder>> Handle(Query request, CancellationToken cancellationToken)
     {
@@ -86,7 +86,7 @@ public class QueryHandler(PublisherBackendDbContext dbContext, IMediator mediato
 
     private IQueryable<Storage.Models.Shop.ShopOrder> SortEntities(Query request, IQueryable<Storage.Models.Shop.ShopOrder> query)
     {
-        var orderDirection = request.SortDirection ?? SortDirectionType.Descending;
+        var orderDirection = request.SortDirection ?? SortDirectionType.Desc;
 
         return request.SortBy switch
         {

@@ -4,5 +4,5 @@ using PublisherBackend.Storage.Models.Shop;
 
 namespace PublisherBackend.ShopManagement.ShopProduct.Management.Get
 {
-    public sealed record Query(Guid Id, Guid PublisherId) : IRequest<PublisherBackend.Storage.Models.Shop.ShopProduct>;
+    public sealed record Query(Guid Id, Guid PublisherId) : IRequest<PublisherBackend.ShopManagement.ShopProduct.ShopProduct>;
 }

@@ -95,7 +95,7 @@ public class QueryHandler : IRequestHandler<Query, ShopProduct>
             !string.IsNullOrEmpty(dbProduct.ImagesForLocalization)
                 ? _imagesForLocalizationDictionaryConverter.Deserialize(dbProduct.ImagesForLocalization)
                 : new Dictionary<string, Dictionary<string, ShopProductImage>>(),
-            JObject.Parse(json)
+            string.IsNullOrEmpty(json) ? null : JObject.Parse(json)
         );
 
         return testProduct;

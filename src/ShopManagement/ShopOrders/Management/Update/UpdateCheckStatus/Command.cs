@@ -6,4 +6,4 @@ namespace PublisherBackend.ShopManagement.ShopOrders.Management.Update.UpdateChe
 public sealed record Command(
     Guid ShopOrderId,
     Guid PublisherId,
-    ShopOrderCheckStatus CheckStatus) : IRequest<ShopOrder>;
+    ShopOrderCheckStatus CheckStatus) : IRequest<PublisherBackend.Storage.Models.Shop.ShopOrder>;

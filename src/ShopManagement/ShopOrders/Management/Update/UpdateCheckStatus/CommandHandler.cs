@@ -20,9 +20,9 @@ public class CommandHandler(
     IShopLocker _shopLocker,
     IBusPublisher<Event> _bus,
     ICustomerBalanceCalculator _customerBalanceCalculator,
-    IMediator _mediator) : IRequestHandler<Command, ShopOrder>
+    IMediator _mediator) : IRequestHandler<Command, PublisherBackend.Storage.Models.Shop.ShopOrder>
 {
-    public async Task<ShopOrder> Handle(Command request, CancellationToken cancellationToken)
+    public async Task<PublisherBackend.Storage.Models.Shop.ShopOrder> Handle(Command request, CancellationToken cancellationToken)
     {
         using var lockItem = await _shopLocker.TryLockOrderById(request.ShopOrderId);
         var order = await _dbContext.ShopOrders
@@ -41,12 +41,12 @@ public class CommandHandler(
 
         switch (order.CheckStatus)
         {
-            case CheckStatus.Одобрено:
+            case CheckStatus.Approved:
                 await _bus.Publish(
                     new Event(order.Id, order.CustomerId, order.Currency, request.PublisherId));
                 await _dbContext.SaveChangesAsync();
                 break;
-            case CheckStatus.Отклонено:
+            case CheckStatus.Disapproved:
                 using (await _customerBalanceCalculator.TryLockCustomerBalance(
                            order.CustomerId,
                            order.PublisherId))

@@ -6,14 +6,14 @@ namespace PublisherBackend.ShopManagement.ShopOrders.Management.Update.UpdateChe
 public class Validator : AbstractValidator<Command>
 {
     public Validator(
-        ShopOrder dbOrder)
+        PublisherBackend.Storage.Models.Shop.ShopOrder dbOrder)
     {
         RuleFor(x => x.CheckStatus)
             .Must(_ => dbOrder.CheckedAt == null)
             .WithMessage("alreadyApproved");
         RuleFor(x => x.CheckStatus)
-            .Must(_ => dbOrder.ShopProduct.FieldFormFillingType == FieldFormFillingType.Все
-                       || dbOrder.ShopProduct.FieldFormFillingType == FieldFormFillingType.По_выбору
+            .Must(_ => dbOrder.ShopProduct.FieldFormFillingType == FieldFormFillingType.Unknown
+                       || dbOrder.ShopProduct.FieldFormFillingType == FieldFormFillingType.BeforePayment
                        || !string.IsNullOrEmpty(dbOrder.FieldForm))
             .WithMessage("isBlocked");
     }

@@ -6,32 +6,32 @@ namespace PublisherBackend.ShopManagement.ShopOrders.Management.Update.UpdateCom
 public class Validator : AbstractValidator<Command>
 {
     public Validator(
-        ShopOrder dbOrder)
+        PublisherBackend.Storage.Models.Shop.ShopOrder dbOrder)
     {
         RuleFor(x => x.CommitmentStatus)
             .Must(x => dbOrder.ShopProduct.ProductType switch
             {
-                ProductType.Отзыв => true,
-                ProductType.прирост_подписчиков => false,
-                ProductType.просмотры_видео => false,
-                ProductType.лайки => false,
-                ProductType.репосты => false,
-                ProductType.Ответы_с_кодовым_словом => true,
+                ProductType.Ordinary => true,
+                ProductType.PerfectFit => false,
+                ProductType.Permission => false,
+                ProductType.Exchange => false,
+                ProductType.PromoCode => false,
+                ProductType.Gift => true,
                 _ => false,
             })
             .WithMessage("notSupported");
         RuleFor(x => x.CommitmentStatus)
-            .Must(_ => dbOrder.CheckStatus == ShopOrderCheckStatus.Одобрено)
+            .Must(_ => dbOrder.CheckStatus == ShopOrderCheckStatus.Approved)
             .WithMessage("isBlocked");
         RuleFor(x => x.CommitmentStatus)
-            .Must(_ => dbOrder.CommitmentStatus != ShopOrderCommitmentStatus.Одобрено)
+            .Must(_ => dbOrder.CommitmentStatus != ShopOrderCommitmentStatus.Paid)
             .WithMessage("isBlocked");
         RuleFor(x => x.CommitmentStatus)
             .Must(x => dbOrder.CommitmentStatus != x)
             .WithMessage("alreadyApproved");
         RuleFor(x => x.CommitmentStatus)
-            .Must(_ => dbOrder.ShopProduct.FieldFormFillingType == FieldFormFillingType.Все
-                       || dbOrder.ShopProduct.FieldFormFillingType == FieldFormFillingType.По_выбору
+            .Must(_ => dbOrder.ShopProduct.FieldFormFillingType == FieldFormFillingType.Unknown
+                       || dbOrder.ShopProduct.FieldFormFillingType == FieldFormFillingType.BeforePayment
                        || !string.IsNullOrEmpty(dbOrder.FieldForm))
             .WithMessage("isBlocked");
     }

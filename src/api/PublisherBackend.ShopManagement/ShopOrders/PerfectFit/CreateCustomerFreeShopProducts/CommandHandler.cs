@@ -57,7 +57,7 @@ public class CommandHandler : AsyncRequestHandler<Command>
         await _dbContext.SaveChangesAsync();
     }
 
-    private void ValidateShopProducts(List<ShopProduct> products, DateTime utcNow, int requestedCount)
+    private void ValidateShopProducts(List<PublisherBackend.Storage.Models.Shop.ShopProduct> products, DateTime utcNow, int requestedCount)
     {
         if (products.Empty())
         {

@@ -10,7 +10,7 @@ using PublisherBackend.Storage.Models.Shop;
 
 namespace PublisherBackend.ShopManagement.ShopProduct.Management.GetPage;
 
-public class QueryHandler(PublisherBackendDbContext dbContext, IMediator mediator)
+public class QueryHandler(PublisherBackendDbContext dbContext, IMediator mediator) : IRequestHandler<Query, PageableReadOnlyCollection<ResultElement>>
 {
     public async Task<PageableReadOnlyCollection<ResultElement>> Handle(Query request, CancellationToken cancellationToken)
     {

@@ -1,0 +1,8 @@
+namespace PublisherBackend.ShopManagement.Locking;
+
+public interface IShopLocker
+{
+    Task<IDisposable> TryLockProductById(Guid productId);
+    Task<IDisposable> TryLockOrderById(Guid orderId);
+    Task<IDisposable> TryLockProductsForReorder();
+}
