@@ -2,7 +2,10 @@ using FluentValidation;
 using MediatR;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json;
 using Npgsql;
+using RabbitMQ.Client;
+using System.Text;
 using PublisherBackend.BalanceCalculation;
 using PublisherBackend.ShopManagement.ExcelExporter;
 using PublisherBackend.ShopManagement.Locking;
@@ -77,6 +80,21 @@ public sealed class ShopFixture : IAsyncLifetime
 
     public async Task<long> Balance(Guid publisherId, string customerId, string currency = "RUB") =>
         (await Get<ICustomerBalanceCalculator>().GetCustomerBalance(customerId, publisherId, true)).GetValueOrDefault(currency);
+
+    public Task<ShopOrders.ShopOrderInfo> Order(Guid publisherId, string customerId, Guid productId, object? fieldForm = null) =>
+        Send(new ShopOrders.Create.Command(publisherId, customerId, productId, fieldForm == null ? null! : Newtonsoft.Json.Linq.JObject.FromObject(fieldForm)));
+
+    /// <summary>Takes every message waiting on the RabbitMQ queue of <typeparamref name="T"/>.</summary>
+    public async Task<List<T>> TakeMessages<T>()
+    {
+        var factory = new ConnectionFactory { Uri = new Uri(Configuration.GetConnectionString("RabbitMq") ?? "amqp://guest:guest@localhost:5672/") };
+        await using var connection = await factory.CreateConnectionAsync();
+        await using var channel = await connection.CreateChannelAsync();
+        var messages = new List<T>();
+        while (await channel.BasicGetAsync(typeof(T).FullName!, true) is { } message)
+            messages.Add(JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(message.Body.Span))!);
+        return messages;
+    }
 
     public Task InitializeAsync() => Db(db => db.Database.EnsureCreatedAsync());
 
