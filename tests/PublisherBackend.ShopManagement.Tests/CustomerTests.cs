@@ -54,9 +54,13 @@ public class CustomerTests(ShopFixture shop)
 
         await shop.Send(new ShopOrders.Management.Update.Command(order.Id, _publisherId, ShopOrderCheckStatus.Disapproved, null));
 
-        var item = (await shop.Send(new Catalogue { PublisherId = _publisherId, CustomerId = Customer })).Items.Single();
-        Assert.Equal(ProductAvailabilityStatus.AvailableToOrder, item.ProductAvailabilityStatus);
+        Assert.Equal(ProductAvailabilityStatus.AvailableToOrder, (await shop.Send(new Catalogue { PublisherId = _publisherId, CustomerId = Customer })).Items.Single().ProductAvailabilityStatus);
+        var uncommitted = await shop.Order(_publisherId, Customer, limited.Id);
+        await shop.Send(new ShopOrders.Management.Update.Command(uncommitted.Id, _publisherId, ShopOrderCheckStatus.Approved, null));
+        await shop.Send(new ShopOrders.Management.Update.Command(uncommitted.Id, _publisherId, null, ShopOrderCommitmentStatus.Uncommitted));
+        Assert.Equal(ProductAvailabilityStatus.AvailableToOrder, (await shop.Send(new Catalogue { PublisherId = _publisherId, CustomerId = Customer })).Items.Single().ProductAvailabilityStatus);
         await shop.Order(_publisherId, Customer, limited.Id);
+        Assert.Equal(ProductAvailabilityStatus.CustomerPurchaseLimit, (await shop.Send(new Catalogue { PublisherId = _publisherId, CustomerId = Customer })).Items.Single().ProductAvailabilityStatus);
         Assert.Contains("maximumCustomerOrdersReached", await Errors(() => shop.Order(_publisherId, Customer, limited.Id)));
     }
 
