@@ -105,12 +105,13 @@ namespace Core.ExcelProcessing.Writing
                 for (var column = 0; column < columns.Count; column++)
                 {
                     var property = columns[column].Property;
-                    worksheet.Cells[rowNumber, column + 1].Value = property.GetValue(row) switch
+                    var value = property.GetValue(row);
+                    worksheet.Cells[rowNumber, column + 1].Value = value switch
                     {
                         DateTime date when property.IsDefined(typeof(FormattedDateTimeAttribute)) =>
                             date.ToString(Defaults.Default24HourDateTimeFormat),
-                        Guid or Enum or DateTime => property.GetValue(row)!.ToString(),
-                        var value => value
+                        Guid or Enum or DateTime => value.ToString(),
+                        _ => value
                     };
                 }
                 rowNumber++;
