@@ -42,18 +42,22 @@ public class ExcelTests(ShopFixture shop)
     }
 
     [Fact]
-    public async Task Import_creates_an_order_per_row()
+    public async Task Import_creates_an_order_per_row_and_counts_only_the_created_ones()
     {
         var product = await shop.Send(Product(_publisherId, "imported") with { Price = 70, OrderAvailableOnlyByAdmin = true });
+        await shop.Send(Product(_publisherId, "inactive") with { IsActive = false });
         shop.Get<InMemoryCustomers>().Add(_publisherId, "anna");
         shop.Get<InMemoryCustomers>().Add(_publisherId, "boris");
         await shop.Credit(_publisherId, "boris", 100);
 
         var result = await shop.Send(new Management.Import.Command(_publisherId, Sheet(
             ["imported", " anna ", "Approved", "true"],
+            ["inactive", "anna", "", "true"],
             ["imported", "boris", "", "false"])));
 
-        Assert.Equal((2u, 2u, 0), (result.TotalCount, result.AffectedCount, result.Errors.Count));
+        Assert.Equal((3u, 2u), (result.TotalCount, result.AffectedCount));
+        Assert.Equal(3u, Assert.Single(result.Errors).Key);
+        Assert.Equal(["invalid"], result.Errors[3]["@"]);
         var orders = await shop.Send(new Management.GetList.Query { PublisherId = _publisherId, SortBy = Management.GetList.SortType.CustomerId, SortDirection = Core.Contracts.SortDirectionType.Asc });
         Assert.Equal([("anna", (ShopOrderCheckStatus?)ShopOrderCheckStatus.Approved), ("boris", null)], orders.Select(x => (x.CustomerId, x.CheckStatus)));
         Assert.Equal((0L, 30L), (await shop.Balance(_publisherId, "anna"), await shop.Balance(_publisherId, "boris")));

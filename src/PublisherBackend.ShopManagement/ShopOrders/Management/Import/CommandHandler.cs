@@ -44,7 +44,7 @@ public class CommandHandler : IRequestHandler<Command, ExcelImportResult>
             {
                 await _mediator.Send(o.Command, default);
 
-                importResult.AffectedCount = (uint) shopOrders.Count;
+                importResult.AffectedCount++;
             }
             catch (Exception e)
             {
