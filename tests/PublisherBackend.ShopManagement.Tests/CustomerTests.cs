@@ -126,6 +126,13 @@ public class CustomerTests(ShopFixture shop)
         var empty = await shop.Send(Product(_publisherId, "empty") with { StockLimit = 0 });
         var groupId = shop.Get<InMemoryPromoCodes>().AddGroup(_publisherId, "none left", 0);
         var promo = await shop.Send(Product(_publisherId, "promo") with { ProductType = ProductType.PromoCode, Properties = JObject.FromObject(new { promoGroup = new { id = groupId, name = "" } }) });
+        var removedGroup = await shop.Send(Product(_publisherId, "removed") with { ProductType = ProductType.PromoCode, Properties = JObject.FromObject(new { promoGroup = new { id = groupId, name = "" } }) });
+        await shop.Db(db =>
+        {
+            db.ShopProducts.Single(x => x.Id == promo.Id).StockLimit = 1;
+            db.ShopProducts.Single(x => x.Id == removedGroup.Id).Properties = $"{{\"promoGroupId\":\"{Guid.NewGuid()}\"}}";
+            return db.SaveChangesAsync();
+        });
         var inactive = await shop.Send(Product(_publisherId, "inactive") with { IsActive = false });
         var adminOnly = await shop.Send(Product(_publisherId, "admin") with { OrderAvailableOnlyByAdmin = true });
         var withForm = await shop.Send(Product(_publisherId, "form") with { FieldFormFillingType = FieldFormFillingType.BeforePayment });
@@ -134,6 +141,7 @@ public class CustomerTests(ShopFixture shop)
         await shop.Credit(_publisherId, Customer, 1000);
         Assert.Contains("productIsOutOfStock", await Errors(() => shop.Order(_publisherId, Customer, empty.Id)));
         Assert.Contains("productIsOutOfStock", await Errors(() => shop.Order(_publisherId, Customer, promo.Id)));
+        Assert.Contains("productIsOutOfStock", await Errors(() => shop.Order(_publisherId, Customer, removedGroup.Id)));
         Assert.Contains("notFound", await Errors(() => shop.Order(_publisherId, Customer, inactive.Id)));
         Assert.Contains("notFound", await Errors(() => shop.Order(_publisherId, Customer, adminOnly.Id)));
         Assert.Contains("invalid", await Errors(() => shop.Order(_publisherId, Customer, withForm.Id)));

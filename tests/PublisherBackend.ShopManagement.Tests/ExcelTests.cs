@@ -64,7 +64,7 @@ public class ExcelTests(ShopFixture shop)
     }
 
     [Fact]
-    public async Task Import_reports_unknown_customers_and_products_by_row_and_creates_nothing()
+    public async Task Import_reports_unknown_customers_products_and_accrual_flags_by_row_and_creates_nothing()
     {
         await shop.Send(Product(_publisherId, "imported"));
         shop.Get<InMemoryCustomers>().Add(_publisherId, "anna");
@@ -72,11 +72,13 @@ public class ExcelTests(ShopFixture shop)
         var result = await shop.Send(new Management.Import.Command(_publisherId, Sheet(
             ["imported", "anna", "", "true"],
             ["imported", "stranger", "", "true"],
-            ["unknown", "anna", "", "true"])));
+            ["unknown", "anna", "", "true"],
+            ["imported", "anna", "", ""])));
 
-        Assert.Equal((3u, 0u), (result.TotalCount, result.AffectedCount));
+        Assert.Equal((4u, 0u), (result.TotalCount, result.AffectedCount));
         Assert.Equal(["CustomerId"], result.Errors[3].Keys);
         Assert.Equal(["ShopProductCode"], result.Errors[4].Keys);
+        Assert.Equal(["IsAutoCreatableCustomerAccrual"], result.Errors[5].Keys);
         Assert.Empty(await shop.Send(new Management.GetList.Query { PublisherId = _publisherId }));
     }
 

@@ -57,6 +57,11 @@ public class ProductAdministrationTests(ShopFixture shop)
         Assert.Null(exchange.StockLimit);
         Assert.Equal(10, exchange.Properties["amount"]!.Value<long>());
         Assert.Equal("Spring", permission.Properties["unlockCampaigns"]![0]!["name"]!.ToString());
+
+        var removedGroupId = Guid.NewGuid();
+        await shop.Db(db => { db.ShopProducts.Single(x => x.Id == promo.Id).Properties = $"{{\"promoGroupId\":\"{removedGroupId}\"}}"; return db.SaveChangesAsync(); });
+        var withoutGroup = await shop.Send(new Management.Get.Query(promo.Id, _publisherId));
+        Assert.Equal((0, removedGroupId.ToString()), (withoutGroup.StockLimit!.Value, withoutGroup.Properties["promoGroup"]!["id"]!.ToString()));
     }
 
     [Fact]
@@ -109,6 +114,8 @@ public class ProductAdministrationTests(ShopFixture shop)
         Assert.Equal((ProductType.Gift, FieldFormFillingType.Everywhere, "1x2"), (updated.ProductType, updated.FieldFormFillingType, updated.Images["wide"].Resolutions[0]));
         Assert.Equal(1, updated.Properties["info"]!["a"]!.Value<int>());
         await Assert.ThrowsAsync<NotFoundException>(() => shop.Send(update with { PublisherId = Guid.NewGuid() }));
+        var exchange = await shop.Send(Product(_publisherId, "exchange") with { ProductType = ProductType.Exchange, Properties = JObject.FromObject(new { amount = 10, currency = "USD" }) });
+        Assert.Contains("invalid", await Errors(() => shop.Send(update with { Id = exchange.Id, ProductType = ProductType.Exchange, Properties = null })));
     }
 
     [Fact]

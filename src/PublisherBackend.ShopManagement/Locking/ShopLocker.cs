@@ -1,13 +1,12 @@
-using System.Collections.Concurrent;
-
 namespace PublisherBackend.ShopManagement.Locking;
 
 /// <summary>
 /// In-process locks by key: the lock is held until the returned object is disposed.
+/// A key's semaphore is kept only while someone holds or waits for it.
 /// </summary>
 public class ShopLocker : IShopLocker
 {
-    private readonly ConcurrentDictionary<string, SemaphoreSlim> _locks = new();
+    private readonly Dictionary<string, (SemaphoreSlim Semaphore, int Users)> _locks = new();
 
     public Task<IDisposable> TryLockProductById(Guid productId) => Lock($"product:{productId}");
 
@@ -17,13 +16,29 @@ public class ShopLocker : IShopLocker
 
     private async Task<IDisposable> Lock(string key)
     {
-        var semaphore = _locks.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
+        SemaphoreSlim semaphore;
+        lock (_locks)
+        {
+            semaphore = _locks.TryGetValue(key, out var entry) ? entry.Semaphore : new SemaphoreSlim(1, 1);
+            _locks[key] = (semaphore, entry.Users + 1);
+        }
         await semaphore.WaitAsync();
-        return new Releaser(semaphore);
+        return new Releaser(this, key, semaphore);
     }
 
-    private sealed class Releaser(SemaphoreSlim semaphore) : IDisposable
+    private void Release(string key, SemaphoreSlim semaphore)
     {
-        public void Dispose() => semaphore.Release();
+        lock (_locks)
+        {
+            var users = _locks[key].Users - 1;
+            if (users == 0) _locks.Remove(key);
+            else _locks[key] = (semaphore, users);
+        }
+        semaphore.Release();
+    }
+
+    private sealed class Releaser(ShopLocker locker, string key, SemaphoreSlim semaphore) : IDisposable
+    {
+        public void Dispose() => locker.Release(key, semaphore);
     }
 }

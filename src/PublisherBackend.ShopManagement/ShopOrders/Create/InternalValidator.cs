@@ -40,10 +40,10 @@ public class InternalValidator : AbstractValidator<InternalValidationRequest>
                                 JsonConvert.DeserializeObject<PromoCodeProductProperties>(request.Product.Properties)!
                                     .PromoGroupId
                             }
-                        ), default)).First().Count > 0;
+                        ), default)).FirstOrDefault()?.Count > 0;
                 }
 
-                if (request.Product.StockLimit.HasValue)
+                if (available && request.Product.StockLimit.HasValue)
                 {
                     available = request.Product.StockLimit > 0;
                 }

@@ -88,6 +88,12 @@ public class CommandHandler : IRequestHandler<Command, ExcelImportResult>
                         { "ShopProductCode", new[]{ "invalid" } }
                     });
 
+                if (!bool.TryParse(row.IsAutoCreatableCustomerAccrual, out var isAutoCreatableCustomerAccrual))
+                    result.Errors.TryAdd(rowNumber, new Dictionary<string, string[]>()
+                    {
+                        { "IsAutoCreatableCustomerAccrual", new[]{ "invalid" } }
+                    });
+
                 Interlocked.Increment(ref resultTotalCount);
 
                 if (shopProduct is null)
@@ -97,7 +103,7 @@ public class CommandHandler : IRequestHandler<Command, ExcelImportResult>
                     shopProduct.Id, null);
                 commandModel.SetCreationOptions(
                     row.CheckStatus == default ? null : row.CheckStatus,
-                    bool.Parse(row.IsAutoCreatableCustomerAccrual),
+                    isAutoCreatableCustomerAccrual,
                     true);
                 shopOrders.Add((commandModel, rowNumber));
             });

@@ -43,6 +43,8 @@ public class Validator : AbstractValidator<Command>
         {
             switch (x.ProductType)
             {
+                case ProductType.Permission or ProductType.Exchange or ProductType.PromoCode when x.Properties == null:
+                    return false;
                 case ProductType.Permission:
                     await new PermissionProductValidator(dbContext)
                         .ValidateAndThrowAsync(x.Properties.ToObject<PermissionTypeProperties>());

@@ -56,6 +56,8 @@ public class Validator : AbstractValidator<Command>
                 
                 switch (productType)
                 {
+                    case ProductType.Permission or ProductType.Exchange or ProductType.PromoCode when x.Properties == null:
+                        return false;
                     case ProductType.Permission:
                         await new PermissionProductValidator(dbContext)
                             .ValidateAndThrowAsync(((JToken)x.Properties!).ToObject<PermissionTypeProperties>());

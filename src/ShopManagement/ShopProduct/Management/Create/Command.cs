@@ -101,7 +101,7 @@ public class CommandHandler(
         }
 
         dbProduct.UpdatedAt = now;
-        var nextSortOrder = await _dbContext.ShopProducts.NotDeleted().CountAsync(cancellationToken);
+        var nextSortOrder = await _dbContext.ShopProducts.NotDeleted().CountAsync(x => x.PublisherId == request.PublisherId, cancellationToken);
         dbProduct.SortOrder = nextSortOrder;
         await _dbContext.SaveChangesAsync(cancellationToken);
 

@@ -56,7 +56,7 @@ public class QueryHandler : IRequestHandler<Query, ShopProduct>
 
             dbProduct.StockLimit = availableCount?.Count ?? 0;
 
-            var promoGroup = new PromoGroupInfo(availableCount!.PromoCodeGroupId, availableCount.Name);
+            var promoGroup = new PromoGroupInfo(dbProperties.PromoGroupId, availableCount?.Name);
 
             var properties = new PromoCodeTypeProperties(promoGroup, dbProperties.Info);
             

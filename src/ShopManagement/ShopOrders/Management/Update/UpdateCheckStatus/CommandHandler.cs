@@ -42,9 +42,9 @@ public class CommandHandler(
         switch (order.CheckStatus)
         {
             case CheckStatus.Approved:
+                await _dbContext.SaveChangesAsync();
                 await _bus.Publish(
                     new Event(order.Id, order.CustomerId, order.Currency, request.PublisherId));
-                await _dbContext.SaveChangesAsync();
                 break;
             case CheckStatus.Disapproved:
                 using (await _customerBalanceCalculator.TryLockCustomerBalance(

@@ -11,7 +11,7 @@ public class Validator : AbstractValidator<Command>
             .NotEmpty().WithMessage("missing")
             .MaximumLength(100).WithMessage("tooLong");
 
-        RuleFor(x => x.ShopProductsCodes)
+        RuleFor(x => x.ShopProductsCodes).Cascade(CascadeMode.Stop)
             .NotEmpty().WithMessage("missing")
             .Must(x => x.All(c => !string.IsNullOrEmpty(c))).WithMessage("invalid");
     }
