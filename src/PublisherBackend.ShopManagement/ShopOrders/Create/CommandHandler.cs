@@ -57,7 +57,7 @@ public class CommandHandler : IRequestHandler<Command, ShopOrderInfo>
         await new Validator(_dbContext).ValidateAndThrowAsync(request);
         _logger.LogInformation($"Validate request {sw.Elapsed}");
         sw.Restart();
-        using var subQueryLock = await _customerBalanceCalculator.TryLockCustomerBalance(request.CustomerId, request.PublisherId);
+        using var customerBalanceLock = await _customerBalanceCalculator.TryLockCustomerBalance(request.CustomerId, request.PublisherId);
         _logger.LogInformation($"Lock balance {sw.Elapsed}");
         sw.Restart();
         (await _mediator.Send(new Query(request.PublisherId, request.CustomerId))).ValidateAndThrow();

@@ -37,10 +37,10 @@ public class QueryHandler(
 
         var count = await query.CountAsync(cancellationToken);
 
-        var (offset, limit) = request.As<IPageableRequest>().GetNormalizedValues();
+        var (page, pageSize) = request.As<IPageableRequest>().GetNormalizedValues();
         query = query
-            .Skip((int)(offset * limit))
-            .Take((int)limit);
+            .Skip((int)(page * pageSize))
+            .Take((int)pageSize);
         
         var shopOrders = await query.ToListAsync(cancellationToken);
 

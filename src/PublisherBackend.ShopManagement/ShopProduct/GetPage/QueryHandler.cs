@@ -42,9 +42,9 @@ public class QueryHandler(
 
         var count = await q.CountAsync(cancellationToken);
 
-        var (offset, limit) = request.As<IPageableRequest>().GetNormalizedValues();
+        var (page, pageSize) = request.As<IPageableRequest>().GetNormalizedValues();
 
-        q = q.Skip((int)(offset * limit)).Take((int)limit);
+        q = q.Skip((int)(page * pageSize)).Take((int)pageSize);
 
         var items = await q.ToArrayAsync(cancellationToken);
 

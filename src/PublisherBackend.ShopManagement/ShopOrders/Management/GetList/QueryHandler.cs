@@ -69,16 +69,16 @@ public sealed class QueryHandler : IRequestHandler<Query, ImmutableList<ShopOrde
         Query request,
         IQueryable<Storage.Models.Shop.ShopOrder> query)
     {
-        var sortDescending = request.SortDirection ?? Core.Contracts.SortDirectionType.Desc;
+        var sortDirection = request.SortDirection ?? Core.Contracts.SortDirectionType.Desc;
 
         return request.SortBy switch
         {
-            SortType.CustomerId => query.OrderByWithOrderDirection(x => x.CustomerId, sortDescending),
-            SortType.ExecutedAt => query.OrderByWithOrderDirection(x => x.ExecutedAt, sortDescending),
-            SortType.CheckedAt => query.OrderByWithOrderDirection(x => x.CheckedAt, sortDescending),
-            SortType.CreatedAt => query.OrderByWithOrderDirection(x => x.CreatedAt, sortDescending),
-            SortType.UpdatedAt => query.OrderByWithOrderDirection(x => x.UpdatedAt, sortDescending),
-            _ => query.OrderByWithOrderDirection(x => x.CreatedAt, sortDescending)
+            SortType.CustomerId => query.OrderByWithOrderDirection(x => x.CustomerId, sortDirection),
+            SortType.ExecutedAt => query.OrderByWithOrderDirection(x => x.ExecutedAt, sortDirection),
+            SortType.CheckedAt => query.OrderByWithOrderDirection(x => x.CheckedAt, sortDirection),
+            SortType.CreatedAt => query.OrderByWithOrderDirection(x => x.CreatedAt, sortDirection),
+            SortType.UpdatedAt => query.OrderByWithOrderDirection(x => x.UpdatedAt, sortDirection),
+            _ => query.OrderByWithOrderDirection(x => x.CreatedAt, sortDirection)
         };
     }
 }

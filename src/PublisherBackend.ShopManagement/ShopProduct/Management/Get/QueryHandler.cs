@@ -86,7 +86,7 @@ public class QueryHandler : IRequestHandler<Query, ShopProduct>
             json = dbProduct.Properties;
         }
 
-        var testProduct = new ShopProduct
+        return new ShopProduct
         (
             dbProduct,
             !string.IsNullOrEmpty(dbProduct.Images)
@@ -97,7 +97,5 @@ public class QueryHandler : IRequestHandler<Query, ShopProduct>
                 : new Dictionary<string, Dictionary<string, ShopProductImage>>(),
             string.IsNullOrEmpty(json) ? null : JObject.Parse(json)
         );
-
-        return testProduct;
     }
 }
