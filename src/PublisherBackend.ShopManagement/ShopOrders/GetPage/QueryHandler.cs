@@ -6,6 +6,7 @@ using PublisherBackend.Extensions;
 using PublisherBackend.ShopManagement.ShopOrders.Extensions;
 using PublisherBackend.ShopManagement.ShopOrders.Helpers;
 using PublisherBackend.Storage;
+using PublisherBackend.Storage.Models.Shop;
 using Core.Serialization;
 
 namespace PublisherBackend.ShopManagement.ShopOrders.GetPage;
@@ -25,8 +26,8 @@ public class QueryHandler(
             .AsNoTracking()
             .Where(x => x.PublisherId == request.PublisherId
                         && x.CustomerId == request.CustomerId
-                        && (int)x.ShopProduct.ProductType != 4
-                        && (int)x.ShopProduct.ProductType != 3);
+                        && x.ShopProduct.ProductType != ProductType.Exchange
+                        && x.ShopProduct.ProductType != ProductType.Permission);
 
         if (request.ShopOrderStatus != null)
         {
