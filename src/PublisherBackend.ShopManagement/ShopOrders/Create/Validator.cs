@@ -15,12 +15,12 @@ public class Validator : AbstractValidator<Command>
     {
         RuleFor(x => x.CustomerId)
             .NotEmpty()
-            .WithMessage("missing"!)
+            .WithMessage("missing")
             .MaximumLength(100)
-            .WithMessage("tooLong"!);
+            .WithMessage("tooLong");
         RuleFor(x => x.ProductId)
             .MustAsync(async (command, x, _) => await GetProduct(x, command.PublisherId, dbContext))
-            .WithMessage("invalid"!);
+            .WithMessage("invalid");
         RuleFor(x => x.FieldForm)
             .Must(x => _shopProduct?.FieldFormFillingType != FieldFormFillingType.BeforePayment || x != null)
             .WithMessage("invalid");

@@ -36,7 +36,7 @@ public class QueryHandler : IRequestHandler<Query, ShopProduct>
         var dbProduct = await _dbContext.ShopProducts.NotDeleted().AsNoTracking()
             .FirstOrDefaultAsync(x => x.Id == request.Id && x.PublisherId == request.PublisherId, cancellationToken) ?? throw new NotFoundException();
 
-        var json = null as string;
+        string? json;
 
         var serializerSettings = new JsonSerializerSettings
         {

@@ -55,7 +55,7 @@ public class CommandHandler : IRequestHandler<Command, PublisherBackend.ShopMana
         dbProduct.Hint = request.Hint;
         dbProduct.IsActive = request.IsActive;
         dbProduct.IsDeliverable = request.IsDeliverable;
-        dbProduct.StockLimit = dbProduct.StockLimit =  request.ProductType == Models.ProductType.Exchange
+        dbProduct.StockLimit = request.ProductType == Models.ProductType.Exchange
             ? null
             : request.StockLimit;
         dbProduct.OrdersPerCustomerLimit = request.OrdersPerCustomerLimit;

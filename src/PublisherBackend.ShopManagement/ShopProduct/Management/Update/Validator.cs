@@ -1,7 +1,6 @@
 using FluentValidation;
 using FluentValidation.Results;
 using MediatR;
-using Newtonsoft.Json.Linq;
 using PublisherBackend.ShopManagement.ShopProduct.ProductTypePropertiesModels;
 using PublisherBackend.Storage;
 using PublisherBackend.Storage.Models.Shop;
@@ -60,20 +59,20 @@ public class Validator : AbstractValidator<Command>
                         return false;
                     case ProductType.Permission:
                         await new PermissionProductValidator(dbContext)
-                            .ValidateAndThrowAsync(((JToken)x.Properties!).ToObject<PermissionTypeProperties>());
+                            .ValidateAndThrowAsync(x.Properties!.ToObject<PermissionTypeProperties>());
                         break;
                     case ProductType.Exchange:
                         await new ExchangeProductValidator()
-                            .ValidateAndThrowAsync(((JToken)x.Properties!).ToObject<ExchangeProductProperties>());
+                            .ValidateAndThrowAsync(x.Properties!.ToObject<ExchangeProductProperties>());
                         break;
                     case ProductType.PromoCode:
                         await new PromoCodeProductValidator(mediator, x.PublisherId)
-                            .ValidateAndThrowAsync(((JToken)x.Properties!).ToObject<PromoCodeTypeProperties>());
+                            .ValidateAndThrowAsync(x.Properties!.ToObject<PromoCodeTypeProperties>());
                         break;
                     case ProductType.Ordinary:
                     case ProductType.Gift:
                     case ProductType.PerfectFit:
-                        return x.Properties == null || ((JToken)x.Properties).ToObject<ProductTypeProperties>() != null;
+                        return x.Properties == null || x.Properties.ToObject<ProductTypeProperties>() != null;
                     case null:
                         break;
                 };
