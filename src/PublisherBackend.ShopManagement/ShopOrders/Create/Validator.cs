@@ -28,9 +28,8 @@ public class Validator : AbstractValidator<Command>
 
     private async Task<bool> GetProduct(Guid productId, Guid publisherId, PublisherBackendDbContext dbContext)
     {
-        var shopProduct = await dbContext.ShopProducts.NotDeleted().AsNoTracking()
+        _shopProduct = await dbContext.ShopProducts.NotDeleted().AsNoTracking()
             .FirstOrDefaultAsync(x => x.Id == productId && x.PublisherId == publisherId);
-        _shopProduct = shopProduct;
 
         return _shopProduct != null;
     }

@@ -38,15 +38,13 @@ public class QueryHandler(PublisherBackendDbContext dbContext, IMediator mediato
             }
         ), cancellationToken);
 
-        var response = new PageableReadOnlyCollection<ShopOrder>
+        return new PageableReadOnlyCollection<ShopOrder>
         {
             TotalCount = (uint)count, Items = orders
                 .Select(x => new ShopOrder(x,
                     customersFraudReports.Where(fr => fr.Value == x.CustomerId).ToList()))
                 .ToImmutableList()
         };
-
-        return response;
     }
 
     private IQueryable<Storage.Models.Shop.ShopOrder> FilterEntities(Query request, IQueryable<Storage.Models.Shop.ShopOrder> query)

@@ -23,8 +23,7 @@ public class CommandHandler : IRequestHandler<Command, ShopOrder>
 
     public async Task<ShopOrder> Handle(Command request, CancellationToken cancellationToken)
     {
-        var validator = new Validator();
-        validator.ValidateAndThrow(request);
+        new Validator().ValidateAndThrow(request);
 
         PublisherBackend.Storage.Models.Shop.ShopOrder dbShopOrder;
 

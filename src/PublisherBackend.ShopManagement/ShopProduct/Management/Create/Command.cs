@@ -78,7 +78,7 @@ public class CommandHandler(
         dbProduct.Hint = request.Hint;
         dbProduct.IsActive = request.IsActive;
         dbProduct.IsDeliverable = request.IsDeliverable;
-        // StockLimit is not applicable for ExchangeProduct
+        // StockLimit is not applicable for Exchange products
         dbProduct.StockLimit = request.ProductType == ProductType.Exchange ? null : request.StockLimit;
         dbProduct.OrdersPerCustomerLimit = request.ProductType == ProductType.PromoCode
             ? request.OrdersPerCustomerLimit ?? 1

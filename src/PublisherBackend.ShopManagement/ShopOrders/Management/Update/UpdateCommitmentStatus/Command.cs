@@ -61,8 +61,7 @@ public class CommandHandler : IRequestHandler<Command, PublisherBackend.Storage.
             .SingleOrDefaultAsync(x => x.Id == request.ShopOrderId && x.PublisherId == request.PublisherId) ??
                     throw new Core.Exceptions.NotFoundException();
 
-        var validator = new Validator(order);
-        validator.ValidateAndThrow(request);
+        new Validator(order).ValidateAndThrow(request);
 
         var now = DateTime.UtcNow;
         order.CommitmentStatus = request.CommitmentStatus;
